@@ -23,9 +23,10 @@ public sealed class UpdateServer : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var published = LocalTests.Install("published launcher", null);
+        var folder = Path.GetDirectoryName(published);
         var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/update-server");
-        Manifest = Path.Combine(Path.GetDirectoryName(published), "updates", "manifest.json");
-        server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} \"{Path.GetDirectoryName(published)}\" \"{published}\"") { UseShellExecute = false });
+        Manifest = Path.Combine(folder, "updates", "manifest.json");
+        server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} \"{folder}\" \"{published}\"") { UseShellExecute = false });
         for (var tries = 0; ; tries++)
             try { new TcpClient("127.0.0.1", port).Close(); break; }
             catch (SocketException) when (tries < 100 && !server.HasExited) { Thread.Sleep(200); }
