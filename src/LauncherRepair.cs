@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 internal static class LauncherRepair
 {
-    private const string Manifest = "https://downloads.game-updates.example/updates/manifest.json";
+    private const string ManifestUrl = "https://downloads.game-updates.example/updates/manifest.json";
     private const string LauncherName = "MU WAR Launcher.exe";
 
     [STAThread]
@@ -80,7 +80,7 @@ internal static class LauncherRepair
         if (config == null) throw new InvalidDataException("Launcher configuration is invalid.");
         // Only ManifestUrl is overwritten. Every other key in the dictionary is written back as it
         // was read, which is how accounts and settings are kept.
-        config["ManifestUrl"] = Manifest;
+        config["ManifestUrl"] = ManifestUrl;
         var backup = path + ".before-updater-repair." + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".bak";
         var pending = path + ".pending";
         File.WriteAllText(pending, json.Serialize(config), new UTF8Encoding(false));
@@ -95,7 +95,7 @@ internal static class LauncherRepair
         // Reads the file back after the swap, so a replace that did not land, or a serializer that
         // dropped the key, stops the run before any launcher download. The backup path goes into
         // the message so the old settings can be restored by hand.
-        if (!saved.ContainsKey("ManifestUrl") || (string)saved["ManifestUrl"] != Manifest)
+        if (!saved.ContainsKey("ManifestUrl") || (string)saved["ManifestUrl"] != ManifestUrl)
             throw new IOException("Could not verify the repaired update URL. Backup: " + backup);
         InstallLatestLauncher(launcherPath);
     }
@@ -156,7 +156,7 @@ internal static class LauncherRepair
         {
             http.Headers[HttpRequestHeader.CacheControl] = "no-cache";
             var json = new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
-            var manifest = json.Deserialize<Dictionary<string, object>>(http.DownloadString(Manifest));
+            var manifest = json.Deserialize<Dictionary<string, object>>(http.DownloadString(ManifestUrl));
             if (Convert.ToInt32(manifest["SchemaVersion"]) != 2)
                 throw new IOException("Unsupported launcher manifest.");
             Uri baseUrl;
